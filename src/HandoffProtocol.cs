@@ -1,0 +1,12 @@
+namespace Dallelia.Launcher;
+
+public static class HandoffProtocol
+{
+    public static async Task ReadAcknowledgement(Stream stream, CancellationToken cancellation)
+    {
+        var reply = new byte[3];
+        try { await stream.ReadExactlyAsync(reply, cancellation); }
+        catch (EndOfStreamException) { throw new InvalidDataException("Hra ukončila předání přihlášení bez potvrzení."); }
+        if (reply[0] != (byte)'O' || reply[1] != (byte)'K' || reply[2] != (byte)'\n') throw new InvalidDataException("Hra nepotvrdila přihlášení. Zkus ji spustit znovu.");
+    }
+}
