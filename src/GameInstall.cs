@@ -36,7 +36,7 @@ public sealed class GameInstall(string root)
             var path = ReleaseRules.Under(directory, file.path);
             if (new FileInfo(path).Length != file.bytes || await ReleaseRules.FileHash(path, cancellation) != file.sha256) return false;
         }
-        var compatibility = JsonSerializer.Deserialize<Compatibility>(await File.ReadAllTextAsync(ReleaseRules.Under(directory, "Dallelia_Data/StreamingAssets/launcher-handoff.json"), cancellation), (JsonSerializerOptions?)null);
+        var compatibility = JsonSerializer.Deserialize<Compatibility>(await File.ReadAllTextAsync(ReleaseRules.Under(directory, "Dallelia_Data/StreamingAssets/launcher-handoff.json"), cancellation));
         return compatibility?.protocol == release.protocol && compatibility.handoff == release.handoff;
     }
 

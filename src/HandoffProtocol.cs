@@ -7,6 +7,6 @@ public static class HandoffProtocol
         var reply = new byte[3];
         try { await stream.ReadExactlyAsync(reply, cancellation); }
         catch (EndOfStreamException) { throw new InvalidDataException("Hra ukončila předání přihlášení bez potvrzení."); }
-        if (reply[0] != (byte)'O' || reply[1] != (byte)'K' || reply[2] != (byte)'\n') throw new InvalidDataException("Hra nepotvrdila přihlášení. Zkus ji spustit znovu.");
+        if (reply[0] != 'O' || reply[1] != 'K' || reply[2] != '\n') throw new InvalidDataException("Hra nepotvrdila přihlášení. Zkus ji spustit znovu.");
     }
 }
