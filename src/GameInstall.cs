@@ -92,7 +92,7 @@ public sealed class GameInstall(string root)
             if (entry.FullName.EndsWith('/')) { ReleaseRules.ValidatePath(entry.FullName.TrimEnd('/')); continue; }
             var destination = ReleaseRules.Under(target, entry.FullName);
             if (expected.Remove(entry.FullName, out var file) == false || entry.FullName != file.path || entry.Length != file.bytes
-                || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || (entry.ExternalAttributes & 0x400) != 0)
+                || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || ((FileAttributes)entry.ExternalAttributes).HasFlag(FileAttributes.ReparsePoint))
                 throw new InvalidDataException("ZIP obsahuje nečekaný soubor, odkaz nebo nesprávnou velikost.");
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             await using (var input = entry.Open())
